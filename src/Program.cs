@@ -69,9 +69,7 @@ namespace PortalDuplicator
             doc = new XmlDocument();
             doc.Load(SourceXMLFile);
             DictionaryGuid = new Dictionary<string, string>();
-            // Each entity goes into at most one branch of the chain below. While systemuserid is
-            // empty, the entity that supplies it is not also checked as a language, website or
-            // template.
+            // Every entity is checked for each id that is still empty.
             foreach (XmlNode item in doc.GetElementsByTagName("Entity"))
             {
                 if (item["LogicalName"] != null)
@@ -91,11 +89,11 @@ namespace PortalDuplicator
                             }
                         }
                     }
-                    else if (item["LogicalName"].InnerText == "adx_websitelanguage" && string.IsNullOrEmpty(adx_defaultlanguageid))
+                    if (item["LogicalName"].InnerText == "adx_websitelanguage" && string.IsNullOrEmpty(adx_defaultlanguageid))
                     {
                         adx_defaultlanguageid = item["Id"].InnerText;
                     }
-                    else if (string.IsNullOrEmpty(WebSiteId))
+                    if (string.IsNullOrEmpty(WebSiteId))
                     {
                         XmlDocument tempdoc = new XmlDocument();
                         tempdoc.LoadXml(item.OuterXml);
@@ -108,7 +106,7 @@ namespace PortalDuplicator
                             }
                         }
                     }
-                    else if (item["LogicalName"].InnerText == "adx_webtemplate" && string.IsNullOrEmpty(adx_footerwebtemplateid))
+                    if (item["LogicalName"].InnerText == "adx_webtemplate" && string.IsNullOrEmpty(adx_footerwebtemplateid))
                     {
                         XmlDocument tempdoc = new XmlDocument();
                         tempdoc.LoadXml(item.OuterXml);
@@ -121,7 +119,7 @@ namespace PortalDuplicator
                             }
                         }
                     }
-                    else if (item["LogicalName"].InnerText == "adx_webtemplate" && string.IsNullOrEmpty(adx_headerwebtemplateid))
+                    if (item["LogicalName"].InnerText == "adx_webtemplate" && string.IsNullOrEmpty(adx_headerwebtemplateid))
                     {
                         XmlDocument tempdoc = new XmlDocument();
                         tempdoc.LoadXml(item.OuterXml);
@@ -212,8 +210,8 @@ namespace PortalDuplicator
             Writer.Close();
         }
         /// <summary>
-        /// This is a fixed website record. The GUID inside its adx_websiteid value is literal, and
-        /// it is replaced only if it matches an entity Id in the source.
+        /// This is a fixed website record. Its Id and its adx_websiteid value are both {4}, the
+        /// source website id, which ReplaceIDs maps to the copy's new website id.
         /// </summary>
         static string WebSiteTag { get {
                 return @"<Entity xmlns:i='http://www.w3.org/2001/XMLSchema-instance' xmlns='http://schemas.microsoft.com/xrm/2011/Contracts'>
@@ -270,7 +268,7 @@ namespace PortalDuplicator
     </KeyValuePairOfstringanyType>
     <KeyValuePairOfstringanyType>
       <d2p1:key>adx_websiteid</d2p1:key>
-      <d2p1:value xmlns:d4p1='http://schemas.microsoft.com/2003/10/Serialization/' i:type='d4p1:guid'>7b138792-1090-45b6-9241-8f8d96d8c372</d2p1:value>
+      <d2p1:value xmlns:d4p1='http://schemas.microsoft.com/2003/10/Serialization/' i:type='d4p1:guid'>{4}</d2p1:value>
     </KeyValuePairOfstringanyType>
     <KeyValuePairOfstringanyType>
       <d2p1:key>importsequencenumber</d2p1:key>
