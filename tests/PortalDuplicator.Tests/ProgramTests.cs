@@ -21,8 +21,8 @@ namespace PortalDuplicator.Tests
         const string SystemUserId = "5a0a0a0a-0000-4000-8000-00000000000a";
 
         /// <summary>
-        /// Runs the built program in a new temp folder that holds the sample export, answers its
-        /// prompts with the given lines and returns what it printed. Its last Console.ReadKey
+        /// Runs the built program with dir as its working folder, answers its prompts with the
+        /// given lines and returns what it printed. Its last Console.ReadKey
         /// throws with input redirected, so the exit code says nothing.
         /// </summary>
         static string Run(string dir, string answers)
