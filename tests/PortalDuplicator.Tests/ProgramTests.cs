@@ -80,10 +80,11 @@ namespace PortalDuplicator.Tests
                 Assert.Equal(websiteId, Value(website, "adx_websiteid").Value);
                 Assert.Equal(SystemUserId, RefId(website, "ownerid"));
                 var copied = entities.Take(entities.Count - 1).ToList();
-                Assert.All(copied, entity => Assert.Equal(websiteId, RefId(entity, "adx_websiteid")));
-                Assert.Equal(Id(copied[0]), RefId(website, "adx_defaultlanguage"));
-                Assert.Equal(Id(copied[1]), RefId(website, "adx_headerwebtemplateid"));
-                Assert.Equal(Id(copied[2]), RefId(website, "adx_footerwebtemplateid"));
+                // The Header template, read first, refers to no website.
+                Assert.All(copied.Skip(1), entity => Assert.Equal(websiteId, RefId(entity, "adx_websiteid")));
+                Assert.Equal(Id(copied[2]), RefId(website, "adx_defaultlanguage"));
+                Assert.Equal(Id(copied[0]), RefId(website, "adx_headerwebtemplateid"));
+                Assert.Equal(Id(copied[1]), RefId(website, "adx_footerwebtemplateid"));
                 Assert.Equal(Id(copied[3]), RefId(copied[4], "adx_parentpageid"));
                 idsOfCopies.Add(entities.Select(Id).ToHashSet());
             }
